@@ -39,19 +39,19 @@ namespace QuaneTix
         {
             try
             {
-                dynamic app = ShowWindow();
-                if (app == null)
+                dynamic show = ShowWindow();
+                if (show == null)
                 {
                     // With no show running only "start" can act; every other command reports false
                     // instead of touching an absent view.
                     if (c != "start") return false;
-                    dynamic pa = App();
+                    dynamic app = App();
                     // Chua trinh chieu: chay slideshow cua ban trinh bay dang mo.
-                    if (pa == null || pa.Presentations.Count == 0) return false;
-                    pa.ActivePresentation.SlideShowSettings.Run();
+                    if (app == null || app.Presentations.Count == 0) return false;
+                    app.ActivePresentation.SlideShowSettings.Run();
                     return true;
                 }
-                dynamic vw = app.View;
+                dynamic vw = show.View;
                 switch (c)
                 {
                     case "next": vw.Next(); break;
@@ -79,13 +79,13 @@ namespace QuaneTix
             name = notes = ""; slide = total = 0; hwnd = IntPtr.Zero;
             try
             {
-                dynamic app = ShowWindow();
-                if (app == null) return false;
-                name = (string)app.Presentation.Name;
-                total = (int)app.Presentation.Slides.Count;
+                dynamic show = ShowWindow();
+                if (show == null) return false;
+                name = (string)show.Presentation.Name;
+                total = (int)show.Presentation.Slides.Count;
                 // HWND comes back as an int, so it is widened through IntPtr's int constructor.
-                hwnd = new IntPtr((int)app.HWND);            // handle cua so trinh chieu
-                dynamic v = app.View;
+                hwnd = new IntPtr((int)show.HWND);            // handle cua so trinh chieu
+                dynamic v = show.View;
                 slide = (int)v.CurrentShowPosition;
                 // Notes sit in placeholder 2 of the notes page; a slide without it throws here and
                 // notes stays empty without failing the whole call.
