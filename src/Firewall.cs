@@ -53,9 +53,8 @@ namespace QuaneTix
             {
                 // The rule is tied to this program's path, so moving the exe means the rule no
                 // longer applies.
-                string me = Application.ExecutablePath;
                 Netsh("advfirewall firewall add rule name=" + Rule + " dir=in action=allow " +
-                      "protocol=TCP profile=any program=\"" + me + "\" enable=yes", true);
+                      "protocol=TCP profile=any program=\"" + Application.ExecutablePath + "\" enable=yes", true);
             }
             catch { return false; }
             // The add command's exit code is ignored; success is decided by checking again whether

@@ -271,10 +271,7 @@ namespace QuaneTix
             // Cmd and State are called without null checks, so both must be set before the server
             // takes requests.
             if (q.Path == "/cmd")
-            {
-                var result = Cmd(q.Param("c"));
-                return Response.Text(200, result, "application/json; charset=utf-8");
-            }
+                return Response.Text(200, Cmd(q.Param("c")), "application/json; charset=utf-8");
 
             // ポインター。返事は中身のないJSON。
             double x, y;
