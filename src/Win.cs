@@ -12,7 +12,7 @@ namespace QuaneTix
         [DllImport("user32.dll", EntryPoint = "SetProcessDPIAware")]
         static extern bool DpiAware();
 
-        [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
+        [DllImport("user32.dll")]
         static extern bool GetWindowRect(IntPtr hwnd, out RECT r);
 
         public static void SetProcessDPIAware()
